@@ -3,14 +3,27 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using AlviZo;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
 /// Reaches the plug-in's functions through the example host's own code: in this process, on the
-/// plug-in the tests reference, or in a fresh Host.exe process on the plug-in's own build folder.
+/// plug-in the tests reference, in the stand-in domain of stubs/domain.json; or in a fresh
+/// Host.exe process on the plug-in's own build folder, in no domain.
 /// </summary>
 internal static class Plugin
 {
-    public static readonly Type Class = Host.Start(typeof(ADUtils).Assembly);
+    private static readonly DirectoryInfo BuildFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+    private static readonly string Root = BuildFolder.Parent.Parent.Parent.Parent.Parent.FullName;
+    public static readonly Type Class;
+
+    static Plugin()
+    {
+        Environment.SetEnvironmentVariable("STANDIN_DOMAIN", Path.Combine(Root, "stubs", "domain.json"));
+        Class = Host.Start(typeof(ADUtils).Assembly);
+    }
 
     public static int Call(string function, out string output, params string[] args)
     {
@@ -18,15 +31,49 @@ internal static class Plugin
     }
 
     /// <summary>
-    /// Runs Host.exe in a process of its own and returns the lines it printed.
+    /// The output of a function that must succeed.
+    /// </summary>
+    public static string Output(string function, params string[] args)
+    {
+        string output;
+        Assert.Equal(0, Call(function, out output, args));
+        return output;
+    }
+
+    /// <summary>
+    /// The names of the objects of a JSON list, in its order.
+    /// </summary>
+    public static string[] Names(string json)
+    {
+        return JArray.Parse(json).Select(o => (string)o["Name"]).ToArray();
+    }
+
+    /// <summary>
+    /// Runs the action on a machine in no domain, with no domain controller found yet.
+    /// </summary>
+    public static void InNoDomain(Action action)
+    {
+        string domain = Environment.GetEnvironmentVariable("STANDIN_DOMAIN");
+        Environment.SetEnvironmentVariable("STANDIN_DOMAIN", null);
+        ADUtils.DC = "";
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("STANDIN_DOMAIN", domain);
+            ADUtils.DC = "";
+        }
+    }
+
+    /// <summary>
+    /// Runs Host.exe in a process of its own, in no domain, and returns the lines it printed.
     /// </summary>
     public static string[] RunHost(params string[] args)
     {
-        DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        string configuration = output.Parent.Name;
-        string root = output.Parent.Parent.Parent.Parent.Parent.FullName;
-        string host = Path.Combine(root, "examples", "Host", "bin", configuration, "net48", "Host.exe");
-        string plugin = Path.Combine(root, "src", "bin", configuration, "net48", "ZendeNia.dll");
+        string host = Path.Combine(Root, "examples", "Host", "bin", BuildFolder.Parent.Name, "net48", "Host.exe");
+        string plugin = Path.Combine(Root, "src", "bin", BuildFolder.Parent.Name, "net48", "ZendeNia.dll");
         bool mono = Type.GetType("Mono.Runtime") != null;
 
         ProcessStartInfo start = new ProcessStartInfo(mono ? "mono" : host)
@@ -36,6 +83,7 @@ internal static class Plugin
             RedirectStandardOutput = true,
         };
         start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        start.EnvironmentVariables.Remove("STANDIN_DOMAIN");
         using (Process process = Process.Start(start))
         {
             string printed = process.StandardOutput.ReadToEnd();
