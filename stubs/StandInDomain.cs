@@ -21,6 +21,12 @@ namespace System.DirectoryServices
         public List<StandInEntry> Entries { get; set; }
 
         /// <summary>
+        /// SIDs that the logged-on account's token holds beside its groups here and that map to no
+        /// account, such as groups of a domain that cannot be reached. Optional.
+        /// </summary>
+        public List<string> OtherTokenSids { get; set; }
+
+        /// <summary>
         /// The domain this machine is in, or null in no domain.
         /// </summary>
         public static StandInDomain Current

@@ -36,14 +36,15 @@ namespace System.Security.Principal
         }
 
         /// <summary>
-        /// The account's groups, nested ones included.
+        /// The account's groups, nested ones included, then the domain's other token SIDs.
         /// </summary>
         public List<IdentityReference> Groups
         {
             get
             {
                 return domain == null ? new List<IdentityReference>()
-                    : domain.GroupsOf(Account).Select(g => (IdentityReference)new SecurityIdentifier(g.Text("objectSid"))).ToList();
+                    : domain.GroupsOf(Account).Select(g => g.Text("objectSid")).Concat(domain.OtherTokenSids ?? new List<string>())
+                        .Select(sid => (IdentityReference)new SecurityIdentifier(sid)).ToList();
             }
         }
     }

@@ -399,9 +399,14 @@ namespace AlviZo
                 {
                     ADObject usrObj = new ADObject();
                     usrObj.SID = "<SID=" + g.ToString() + ">";
-                    // The cast is unchecked: if a SID cannot be mapped to an account, Translate
-                    // throws out of this method, because this branch has no try.
-                    usrObj.NTName = ((NTAccount)g.Translate(typeof(NTAccount))).ToString();
+                    // A SID that maps to no account keeps the group with its SID alone.
+                    try
+                    {
+                        usrObj.NTName = ((NTAccount)g.Translate(typeof(NTAccount))).ToString();
+                    }
+                    catch (IdentityNotMappedException)
+                    {
+                    }
                     usrObj.Type = ObjectType.Group;
 
                     usrGroupSIDs.Add(usrObj);

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using AlviZo;
 using Newtonsoft.Json.Linq;
@@ -37,6 +39,21 @@ public class LoggedOnUserTests
         Assert.Equal(new[] { "EXAMPLE\\Sales Team", "EXAMPLE\\Printer Users" }, fast.Take(2).Select(g => (string)g["NTName"]));
         Assert.Equal("<SID=" + Domain + "1108>", (string)fast[1]["SID"]);
         Assert.Null((string)fast[1]["DN"]);
+
+        // A token SID that maps to no account, such as a group of a domain that cannot be reached.
+        string other = Path.GetTempFileName();
+        JObject data = JObject.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("STANDIN_DOMAIN")));
+        data["OtherTokenSids"] = new JArray("S-1-5-21-9-9-9-1000");
+        File.WriteAllText(other, data.ToString());
+        Plugin.InDomain(other, () =>
+        {
+            JArray withOther = JArray.Parse(Plugin.Output("GetUserGroupsAndOUMembership", "", "true"));
+            Assert.Equal("<SID=S-1-5-21-9-9-9-1000>", (string)withOther[2]["SID"]);
+            Assert.Null((string)withOther[2]["NTName"]);
+            Assert.Equal(new[] { "Sales Team", "Printer Users", "Alice Adams", "Sales" },
+                Plugin.Names(Plugin.Output("GetUserGroupsAndOUMembership", "", "false")));
+        });
+        File.Delete(other);
 
         Assert.Equal(new[] { "Domain Admins", "Carol Clark", "IT" },
             Plugin.Names(Plugin.Output("GetUserGroupsAndOUMembership", "<SID=" + Domain + "1106>", "false")));

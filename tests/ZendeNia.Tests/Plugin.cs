@@ -53,8 +53,17 @@ internal static class Plugin
     /// </summary>
     public static void InNoDomain(Action action)
     {
+        InDomain(null, action);
+    }
+
+    /// <summary>
+    /// Runs the action in the domain of the given data file, or in none for null, with no domain
+    /// controller found yet.
+    /// </summary>
+    public static void InDomain(string file, Action action)
+    {
         string domain = Environment.GetEnvironmentVariable("STANDIN_DOMAIN");
-        Environment.SetEnvironmentVariable("STANDIN_DOMAIN", null);
+        Environment.SetEnvironmentVariable("STANDIN_DOMAIN", file);
         ADUtils.DC = "";
         try
         {
