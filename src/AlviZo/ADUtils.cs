@@ -144,13 +144,14 @@ namespace AlviZo
         /// what the other returns, because each checks only its own field (GUID or SID).
         /// </summary>
         private static ADObject _CurrentUser = new ADObject();
+
+        private static readonly System.Object _CurrentUserLock = new System.Object();
+
         public static ADObject CurrentUser
         {
             get
             {
-                // The setters and the catch below replace the instance being locked on, so later
-                // callers can lock a different object than earlier ones.
-                lock (_CurrentUser)
+                lock (_CurrentUserLock)
                 {
                     if ((_CurrentUser.GUID == null) || (_CurrentUser.GUID == ""))
                     {
@@ -174,7 +175,7 @@ namespace AlviZo
             }
             private set
             {
-                lock (_CurrentUser)
+                lock (_CurrentUserLock)
                 {
                     _CurrentUser = value;
                 }
@@ -189,7 +190,7 @@ namespace AlviZo
         {
             get
             {
-                lock (_CurrentUser)
+                lock (_CurrentUserLock)
                 {
                     if ((_CurrentUser.SID == null) || (_CurrentUser.SID == ""))
                     {
@@ -206,7 +207,7 @@ namespace AlviZo
             }
             private set
             {
-                lock (_CurrentUser)
+                lock (_CurrentUserLock)
                 {
                     _CurrentUser = value;
                 }
@@ -369,8 +370,9 @@ namespace AlviZo
             String DirectoryLDAPPath = "LDAP://" + DCOverride + "/" + UserObject.SID;
 
             using (var entry = new System.DirectoryServices.DirectoryEntry(DirectoryLDAPPath))
+            using (var parent = entry.Parent)
             {
-                ExtractObject(ref OUOut, entry.Parent);
+                ExtractObject(ref OUOut, parent);
                 OUOut.Type = ObjectType.OU;
             }
             return true;
@@ -466,7 +468,8 @@ namespace AlviZo
                     using (var entry = new System.DirectoryServices.DirectoryEntry(DirectoryLDAPPath))
                     {
                         var tmpStr = entry.Name;
-                        ExtractObject(ref tmpObj, entry);
+                        if (!ExtractObject(ref tmpObj, entry))
+                            continue;
                     }
                     UserGroups.Add(tmpObj);
                 }

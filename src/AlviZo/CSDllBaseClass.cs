@@ -40,9 +40,7 @@ namespace AlviZo
         {
             get
             {
-                string codeBase = Assembly.GetExecutingAssembly().CodeBase;
-                Uri uri = new Uri(codeBase);
-                string path = Uri.UnescapeDataString(uri.LocalPath);
+                string path = Assembly.GetExecutingAssembly().Location;
                 return Path.GetDirectoryName(path);
             }
         }
