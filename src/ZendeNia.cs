@@ -69,16 +69,15 @@ internal class ZendeNia : CSDllBaseClass
         ADUtils.GetAllOUs(ref results);
 
         string JsonString = JsonConvert.SerializeObject(results);
-        IntPtr outputPrt = Marshal.StringToHGlobalAnsi(JsonString);
-        *OutputPointer = (byte*)outputPrt;
+        *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(JsonString);
 
-        return 0;
+        return (int)ZendeNiaErrors.NoError;
     }
 
     private static unsafe int ReleaseBuffer(void* ToBeReleased)
     {
         Marshal.FreeHGlobal((IntPtr)ToBeReleased);
-        return 0;
+        return (int)ZendeNiaErrors.NoError;
     }
 
 
@@ -98,7 +97,7 @@ internal class ZendeNia : CSDllBaseClass
 
             *WasAFit = ADUtils.UserFitsADList(UserGUID, ADObjectList) ? 1 : 0;
 
-            return 0;
+            return (int)ZendeNiaErrors.NoError;
         }
         catch
         {
@@ -112,9 +111,8 @@ internal class ZendeNia : CSDllBaseClass
         // Numbers without a named value come back as their decimal text, for example 42 gives
         // "42".
         string errorName = "" + (ZendeNiaErrors)ErrorNumber;
-        IntPtr prt = Marshal.StringToHGlobalAnsi(errorName);
-        *OutputPointer = (byte*)prt;
-        return 0;
+        *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(errorName);
+        return (int)ZendeNiaErrors.NoError;
     }
 
     private static unsafe int VerifyPasswordAndGetUser(char** OutputPointer, char* lpsUserName, char* lpsPassword)
@@ -129,7 +127,7 @@ internal class ZendeNia : CSDllBaseClass
         {
             string JsonString = JsonConvert.SerializeObject(UserObject);
             *OutputPointer = (char*)Marshal.StringToHGlobalAnsi(JsonString);
-            return 0;
+            return (int)ZendeNiaErrors.NoError;
         }
 
         // Both a rejected password and an unreachable controller produce this same code.
@@ -145,9 +143,9 @@ internal class ZendeNia : CSDllBaseClass
             return (int)ZendeNiaErrors.NotLoggedInToAD;
         }
 
-        string jsonComputerInfo = JsonConvert.SerializeObject(ADUtils.CurrentUser);
-        *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(jsonComputerInfo);
-        return 0;
+        string JsonString = JsonConvert.SerializeObject(ADUtils.CurrentUser);
+        *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(JsonString);
+        return (int)ZendeNiaErrors.NoError;
     }
 
     private static unsafe int GetDomainController(byte** OutputPointer)
@@ -156,7 +154,7 @@ internal class ZendeNia : CSDllBaseClass
         if (ADUtils.GetDomainController(out DCName))
         {
             *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(DCName);
-            return 0;
+            return (int)ZendeNiaErrors.NoError;
         }
 
         return (int)ZendeNiaErrors.CouldNotFetchDomainController;
@@ -174,10 +172,9 @@ internal class ZendeNia : CSDllBaseClass
         }
 
         string JsonString = JsonConvert.SerializeObject(results);
-        IntPtr outputPrt = Marshal.StringToHGlobalAnsi(JsonString);
-        *OutputPointer = (byte*)outputPrt;
+        *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(JsonString);
 
-        return 0;
+        return (int)ZendeNiaErrors.NoError;
     }
 
     private static unsafe int GetUserGroupsAndOUMembership(byte** OutputPointer, char* lpsUserGuidSid, bool fastMode)
@@ -203,10 +200,9 @@ internal class ZendeNia : CSDllBaseClass
             } 
 
             string JsonString = JsonConvert.SerializeObject(userGroupsAndOu);
-            IntPtr outputPrt = Marshal.StringToHGlobalAnsi(JsonString);
-            *OutputPointer = (byte*)outputPrt;
+            *OutputPointer = (byte*)Marshal.StringToHGlobalAnsi(JsonString);
 
-            return 0;
+            return (int)ZendeNiaErrors.NoError;
         }
         catch (Exception)
         {
