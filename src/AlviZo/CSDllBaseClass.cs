@@ -65,8 +65,6 @@ namespace AlviZo
             // This handler is called only when the common language runtime tries to bind to the assembly and fails.
 
             var path = "";
-            Assembly thisExecutingAssembly = Assembly.GetExecutingAssembly();
-            var arrAssemblies = thisExecutingAssembly.GetReferencedAssemblies();
 
             if (path.Equals(""))
             {
