@@ -58,11 +58,6 @@ namespace System.DirectoryServices
             get { return Entry.NativeGuid; }
         }
 
-        public string Name
-        {
-            get { return Entry.FirstRdn; }
-        }
-
         public DirectoryEntry Parent
         {
             get

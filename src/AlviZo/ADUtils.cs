@@ -383,7 +383,7 @@ namespace AlviZo
             return PerformSearch(ref OUs, "(&(objectClass=organizationalUnit))", DCOverride);
         }
 
-        // A faster variant of getUserGroupMembershipAndOU is to use fastMode that increases speed by not returning the cached group names, but only their SIDs
+        // A faster variant of getUserGroupsAndOUMembership is to use fastMode that increases speed by not returning the cached group names, but only their SIDs
         public static bool GetGroupMembership(ref List<ADObject> UserGroups, ADObject UserObject = null, string DCOverride = "", bool fastMode = false)
         {
             if (DCOverride == "")
@@ -399,19 +399,19 @@ namespace AlviZo
                 var Grps = WindowsIdentity.GetCurrent().Groups;
                 foreach (IdentityReference g in Grps)
                 {
-                    ADObject usrObj = new ADObject();
-                    usrObj.SID = "<SID=" + g.ToString() + ">";
+                    ADObject groupObj = new ADObject();
+                    groupObj.SID = "<SID=" + g.ToString() + ">";
                     // A SID that maps to no account keeps the group with its SID alone.
                     try
                     {
-                        usrObj.NTName = ((NTAccount)g.Translate(typeof(NTAccount))).ToString();
+                        groupObj.NTName = g.Translate(typeof(NTAccount)).ToString();
                     }
                     catch (IdentityNotMappedException)
                     {
                     }
-                    usrObj.Type = ObjectType.Group;
+                    groupObj.Type = ObjectType.Group;
 
-                    usrGroupSIDs.Add(usrObj);
+                    usrGroupSIDs.Add(groupObj);
                 }
             }
             else
@@ -427,15 +427,14 @@ namespace AlviZo
 
                         for (int i = 0; i < entry.Properties["tokenGroups"].Count; i++)
                         {
-                            SecurityIdentifier usr_sid = new SecurityIdentifier((byte[])entry.Properties["tokenGroups"][i], 0);
-                            ADObject usrObj = new ADObject();
-                            usrObj.SID = "<SID=" + usr_sid.ToString() + ">";
-                            NTAccount ntUsr = (NTAccount)usr_sid.Translate(typeof(NTAccount));
+                            SecurityIdentifier groupSid = new SecurityIdentifier((byte[])entry.Properties["tokenGroups"][i], 0);
+                            ADObject groupObj = new ADObject();
+                            groupObj.SID = "<SID=" + groupSid.ToString() + ">";
                             // This branch stores the account name in Name and leaves NTName empty,
                             // whereas the token branch above does the reverse.
-                            usrObj.Name = ntUsr.ToString();
+                            groupObj.Name = groupSid.Translate(typeof(NTAccount)).ToString();
 
-                            usrGroupSIDs.Add(usrObj);
+                            usrGroupSIDs.Add(groupObj);
                         }
                     }
                 }
@@ -467,7 +466,6 @@ namespace AlviZo
                     ADObject tmpObj = new ADObject();
                     using (var entry = new System.DirectoryServices.DirectoryEntry(DirectoryLDAPPath))
                     {
-                        var tmpStr = entry.Name;
                         if (!ExtractObject(ref tmpObj, entry))
                             continue;
                     }
@@ -503,9 +501,9 @@ namespace AlviZo
                     {
                         using (System.DirectoryServices.AccountManagement.PrincipalSearcher searcher = new System.DirectoryServices.AccountManagement.PrincipalSearcher(usr))
                         {
-                            using (System.DirectoryServices.AccountManagement.PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> ie = searcher.FindAll())
+                            using (System.DirectoryServices.AccountManagement.PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> searchResults = searcher.FindAll())
                             {
-                                foreach (var x in ie)
+                                foreach (var x in searchResults)
                                 {
                                     using (DirectoryEntry dirEntry = x.GetUnderlyingObject() as DirectoryEntry)
                                     {
@@ -589,11 +587,11 @@ namespace AlviZo
 
                         searcher.SearchScope = SearchScope.Subtree;
 
-                        using (var userSearchResults = searcher.FindAll())
+                        using (var searchResults = searcher.FindAll())
                         {
-                            for (int Count = 0; Count < userSearchResults.Count; ++Count)
+                            for (int Count = 0; Count < searchResults.Count; ++Count)
                             {
-                                using (var sr = userSearchResults[Count].GetDirectoryEntry())
+                                using (var sr = searchResults[Count].GetDirectoryEntry())
                                 {
                                     ADObject x = new ADObject();
                                     if (ExtractObject(ref x, sr))
@@ -690,10 +688,10 @@ namespace AlviZo
                 // object is then fetched by that SID. If that fetch fails, the result is still
                 // true.
                 NTAccount ntaccount = new NTAccount(UserName);
-                SecurityIdentifier sidi = (SecurityIdentifier)ntaccount.Translate(typeof(SecurityIdentifier));
+                SecurityIdentifier sid = (SecurityIdentifier)ntaccount.Translate(typeof(SecurityIdentifier));
 
                 //Issue Query to AD Server with SID
-                String SidQuery = "<SID=" + sidi.ToString() + ">";
+                String SidQuery = "<SID=" + sid.ToString() + ">";
 
                 GetObject(ref UserObject, SidQuery, DCOverride);
             }
@@ -714,19 +712,17 @@ namespace AlviZo
             if ((UserObject == null) || (UserObject.SID == null))
                 return false;
 
-            bool s1 = GetGroupMembership(ref UserGroupsAndOu, UserObject, DCOverride, fastMode);
-            if (!s1)
+            if (!GetGroupMembership(ref UserGroupsAndOu, UserObject, DCOverride, fastMode))
                 return false;
 
-            ADObject usrObj = new ADObject();
-            bool s2 = GetOUOfUser(ref usrObj, UserObject, DCOverride);
-            if (!s2)
+            ADObject ouObj = new ADObject();
+            if (!GetOUOfUser(ref ouObj, UserObject, DCOverride))
                 return false;
 
             // The user object itself and its parent unit are appended after the groups, so that
             // matching in UserFitsADList also covers direct user and unit entries.
             UserGroupsAndOu.Add(UserObject);
-            UserGroupsAndOu.Add(usrObj);
+            UserGroupsAndOu.Add(ouObj);
 
             return true;
         }
